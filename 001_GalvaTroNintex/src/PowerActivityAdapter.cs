@@ -15,6 +15,7 @@ namespace GalvaTro.Nintex
 
     using GalvaTro.Nintex.Helper;
     using GalvaTro.ProductLicensing.Validator.BusinessLogic;
+    using LicenseManager = GalvaTro.ProductLicensing.Validator.BusinessLogic.LicenseManager;
 
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Workflow;

@@ -37,7 +37,10 @@ namespace GalvaTro.SharePoint.Licensing.Layouts.DOLicensing
             {
                 try
                 {
-                    license.Validate(true);
+                    if (!license.Validate(true))
+                    {
+                        labelValidationError.Text = HelperMsoCaf.GetExceptionText();
+                    }
                 }
                 catch (Exception ex)
                 {
