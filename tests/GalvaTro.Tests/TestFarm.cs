@@ -32,6 +32,8 @@ namespace GalvaTro.Tests
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             }
             Repo = dir;
+            // The farm tool's wrapper deploys the hive before each run; the tests call the tool in-process.
+            Process.Start(new ProcessStartInfo("bash", PathInRepo("stubs/deploy.sh")) { UseShellExecute = false }).WaitForExit();
         }
 
         public static string PathInRepo(string relative)
