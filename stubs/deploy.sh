@@ -7,7 +7,7 @@ layouts="$SP_HIVE/TEMPLATE/LAYOUTS"
 features="$SP_HIVE/TEMPLATE/FEATURES"
 rm -rf "$layouts" "$features"
 mkdir -p "$layouts" "$features"
-for dir in "$root/001_GalvaTroNintex/src/Layouts" "$root/002_GalvaTroProductLicensing/src/Layouts" \
+for dir in "$root/stubs/SharePoint/Layouts" "$root/001_GalvaTroNintex/src/Layouts" "$root/002_GalvaTroProductLicensing/src/Layouts" \
            "$root/005_GalvaTro/src/SharePoint/Licensing/Layouts"; do
   [ -d "$dir" ] && cp -r "$dir/." "$layouts/"
 done
@@ -26,7 +26,7 @@ if [ "${1:-}" = web ]; then
   find "$web" -name '*.cs' -delete
   ln -s "$layouts" "$web/main/_layouts/15"
   ln -s "$layouts" "$web/2013/_layouts/15"
-  cp "$bin"/*.dll "$web/main/bin/"
+  cp "$bin"/*.dll "$bin"/*.so "$web/main/bin/"
   rm "$web/main/bin/"GalvaTro.SharePoint.Licensing*.dll
   for v in 2010 2013; do
     cp "$bin/Microsoft.SharePoint.dll" "$bin/GalvaTro.SharePoint.Licensing.dll" "$bin/GalvaTro.SharePoint.Licensing.Pages$v.dll" "$web/$v/bin/"

@@ -92,7 +92,7 @@ namespace GalvaTro.Nintex {
         public static string ValidateUser(string userName, string password) {
             var message = "";
             PowerActivityUtility.ValidateUser(userName, password, out message);
-            return message;
+            return message ?? "";
         }
 
         #endregion

@@ -67,16 +67,41 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    public class InputFormSection : Panel
+    /// <summary>A titled section of an input form; its inner markup becomes its child controls.</summary>
+    [ParseChildren(false), PersistChildren(true)]
+    public class InputFormSection : UserControl
     {
         public string Title { get; set; }
         public string Description { get; set; }
         public bool Collapsed { get; set; }
 
-        protected override void AddAttributesToRender(HtmlTextWriter writer)
+        protected override void Render(HtmlTextWriter writer)
         {
-            base.AddAttributesToRender(writer);
+            writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
             writer.AddAttribute("data-collapsed", Collapsed ? "true" : "false");
+            writer.RenderBeginTag(HtmlTextWriterTag.Fieldset);
+            writer.RenderBeginTag(HtmlTextWriterTag.Legend);
+            writer.WriteEncodedText(Title ?? "");
+            writer.RenderEndTag();
+            base.Render(writer);
+            writer.RenderEndTag();
+        }
+    }
+
+    /// <summary>One labelled field of an input form; its inner markup becomes its child controls.</summary>
+    [ParseChildren(false), PersistChildren(true)]
+    public class InputFormControl : UserControl
+    {
+        public string LabelText { get; set; }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.RenderBeginTag(HtmlTextWriterTag.Div);
+            writer.RenderBeginTag(HtmlTextWriterTag.Label);
+            writer.WriteEncodedText(LabelText ?? "");
+            writer.RenderEndTag();
+            base.Render(writer);
+            writer.RenderEndTag();
         }
     }
 

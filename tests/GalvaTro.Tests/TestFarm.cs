@@ -19,6 +19,8 @@ namespace GalvaTro.Tests
         public const string SharePointNamespace = "http://galvatro.example/licensing/schema/2008/12/29";
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "galvatro-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string Repo;
+        /// <summary>The accounts the Windows logon stand-in knows.</summary>
+        public static readonly string Accounts = Path.Combine(Root, "accounts.txt");
 
         static TestFarm()
         {
@@ -26,6 +28,9 @@ namespace GalvaTro.Tests
             Environment.SetEnvironmentVariable("SP_HIVE", null);
             Environment.SetEnvironmentVariable("SP_USER", "GALVATRO\\admin");
             Environment.SetEnvironmentVariable("SP_FARM_ADMINS", "GALVATRO\\admin");
+            Environment.SetEnvironmentVariable("LOGON_ACCOUNTS", Accounts);
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(Accounts, "GALVATRO\\runner s3cret\n");
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "GalvaTro.slnx")))
             {
@@ -56,12 +61,17 @@ namespace GalvaTro.Tests
     }
 
     /// <summary>The project's web host (stubs/webhost/start) serving the test farm on a free port.</summary>
-    public sealed class WebHost : IDisposable
+    public class WebHost : IDisposable
     {
         readonly Process process;
         public readonly HttpClient Client;
 
         public WebHost()
+            : this("GALVATRO\\admin")
+        {
+        }
+
+        protected WebHost(string user)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -74,18 +84,23 @@ namespace GalvaTro.Tests
             };
             start.EnvironmentVariables["SP_FARM"] = TestFarm.Root;
             start.EnvironmentVariables["PORT"] = port.ToString();
+            start.EnvironmentVariables["SP_USER"] = user;
             process = Process.Start(start);
             var line = process.StandardOutput.ReadLine();
             Assert.Contains("Serving", line);
-            Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromMinutes(2) };
+            Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromMinutes(2) };
         }
 
         /// <summary>The hidden fields of an ASP.NET form (view state, event validation).</summary>
-        public static MultipartFormDataContent PostBack(string html)
+        public static MultipartFormDataContent PostBack(string html, params string[] except)
         {
             var form = new MultipartFormDataContent();
             foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]+\" value=\"([^\"]*)\""))
             {
+                if (except.Contains(m.Groups[1].Value))
+                {
+                    continue;
+                }
                 form.Add(new StringContent(WebUtility.HtmlDecode(m.Groups[2].Value)), m.Groups[1].Value);
             }
             return form;

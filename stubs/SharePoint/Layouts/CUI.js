@@ -1,0 +1,2 @@
+// Stand-in for SharePoint's CUI.js: nothing of it is used beyond its loading.
+SP.SOD.notifyScriptLoadedAndExecuteWaitingJobs("CUI.js");
