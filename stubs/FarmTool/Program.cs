@@ -1,5 +1,6 @@
 // Stand-in for SharePoint's feature tools: activates, deactivates and upgrades a feature from its
-// Feature.xml as the farm does, calling the feature's receiver.
+// Feature.xml as the farm does, calling the feature's receiver; `workflow` plays the Nintex designer
+// and the workflow runtime for one action (Workflow.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace FarmTool
 {
     public static class Program
     {
-        const string Usage = "usage: farm activate|deactivate|upgrade <path to Feature.xml>";
+        const string Usage = "usage: farm activate|deactivate|upgrade <path to Feature.xml>\n       farm workflow <script file> [name=value ...]";
 
         public static int Main(string[] args)
         {
@@ -21,6 +22,11 @@ namespace FarmTool
                 if (args.Length == 2 && (args[0] == "activate" || args[0] == "deactivate" || args[0] == "upgrade"))
                 {
                     Console.WriteLine(RunFeature(args[0], args[1]));
+                    return 0;
+                }
+                if (args.Length >= 2 && args[0] == "workflow")
+                {
+                    WorkflowRun.Run(args[1], args.Skip(2), Console.Out);
                     return 0;
                 }
                 Console.Error.WriteLine(Usage);

@@ -3,12 +3,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Workflow.ComponentModel;
 using System.Xml.Serialization;
 using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WorkflowActions;
 using Nintex.Workflow.Activities.Adapters;
 
@@ -64,16 +67,29 @@ namespace Nintex.Workflow
         }
     }
 
+    /// <summary>The running action's view of its workflow: the variables of the workflow it is part of.</summary>
     public class NWWorkflowContext
     {
+        Activity activity;
+        internal DateTime Started;
+
+        public WorkflowContext Context { get; private set; }
+
         public static NWWorkflowContext GetContext(WorkflowContext context, Activity activity)
         {
-            throw new NotImplementedException("The workflow context runs in issue 5.");
+            return new NWWorkflowContext { Context = context, activity = activity };
         }
 
+        /// <summary>Replaces each {WorkflowVariable:name} token with that workflow variable's value.</summary>
         public string AddContextDataToString(string text, bool encode)
         {
-            throw new NotImplementedException("The workflow context runs in issue 5.");
+            var root = activity;
+            while (root.Parent != null)
+            {
+                root = root.Parent;
+            }
+            return Regex.Replace(text ?? string.Empty, @"\{WorkflowVariable:([^}]+)\}",
+                m => Convert.ToString(new ActivityBind(root.Name, m.Groups[1].Value).GetRuntimeValue(activity), CultureInfo.InvariantCulture));
         }
     }
 
@@ -90,16 +106,21 @@ namespace Nintex.Workflow
 
 namespace Nintex.Workflow.Activities
 {
+    /// <summary>An action that records when it started and ended in the workflow history.</summary>
     public class ProgressTrackingActivity : Activity
     {
         protected void LogProgressStart(NWWorkflowContext context)
         {
-            throw new NotImplementedException("Progress tracking runs in issue 5.");
+            context.Started = DateTime.Now;
         }
 
         protected void LogProgressEnd(NWWorkflowContext context, ActivityExecutionContext executionContext)
         {
-            throw new NotImplementedException("Progress tracking runs in issue 5.");
+            var history = executionContext.GetService<ISharePointService>();
+            history.LogToHistoryList(WorkflowInstanceId, SPWorkflowHistoryEventType.WorkflowComment, -1, TimeSpan.Zero, "Progress",
+                Name + " started at " + context.Started.ToString("s"), string.Empty);
+            history.LogToHistoryList(WorkflowInstanceId, SPWorkflowHistoryEventType.WorkflowComment, -1, DateTime.Now - context.Started, "Progress",
+                Name + " ended at " + DateTime.Now.ToString("s"), string.Empty);
         }
     }
 }
@@ -138,21 +159,39 @@ namespace Nintex.Workflow.Activities.Adapters
         public string Text { get; private set; }
     }
 
+    /// <summary>Whether an action captures its errors, and the workflow variables that receive them.</summary>
     public class ErrorHandling
     {
+        public bool CaptureErrors { get; set; }
+        public string ErrorOccurredVariable { get; set; }
+        public string ErrorMessageVariable { get; set; }
+
         public void AssignTo(Activity activity, DependencyProperty captureErrors, DependencyProperty errorOccurred, DependencyProperty errorMessage,
             WorkflowVariableCollection variables, Activity parentWorkflow)
         {
-            throw new NotImplementedException("Error handling runs in issue 5.");
+            activity.SetValue(captureErrors, CaptureErrors);
+            if (CaptureErrors)
+            {
+                activity.SetBinding(errorOccurred, new ActivityBind(parentWorkflow.Name, ErrorOccurredVariable));
+                activity.SetBinding(errorMessage, new ActivityBind(parentWorkflow.Name, ErrorMessageVariable));
+            }
         }
 
         public static ErrorHandling BuildFrom(Activity activity, DependencyProperty captureErrors, DependencyProperty errorOccurred, DependencyProperty errorMessage,
             WorkflowVariableCollection variables)
         {
-            throw new NotImplementedException("Error handling runs in issue 5.");
+            var occurred = activity.GetBinding(errorOccurred);
+            var message = activity.GetBinding(errorMessage);
+            return new ErrorHandling
+            {
+                CaptureErrors = (bool)activity.GetValue(captureErrors),
+                ErrorOccurredVariable = occurred == null ? null : occurred.Path,
+                ErrorMessageVariable = message == null ? null : message.Path
+            };
         }
     }
 
+    /// <summary>Moves one configured parameter onto the activity's property and back: a bound workflow variable, else its value.</summary>
     public class ActivityParameterHelper
     {
         public ActivityParameterHelper(ActivityParameter parameter)
@@ -167,19 +206,68 @@ namespace Nintex.Workflow.Activities.Adapters
             get { return Parameter.PrimitiveValue == null ? null : Parameter.PrimitiveValue.Value; }
         }
 
+        bool IsBound
+        {
+            get { return Parameter.Variable != null && !string.IsNullOrEmpty(Parameter.Variable.Name); }
+        }
+
+        static object ConvertValue(string value, Type type)
+        {
+            if (type == typeof(object) || type == typeof(string))
+            {
+                return value;
+            }
+            if (string.IsNullOrEmpty(value))
+            {
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
+            }
+            return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
         public void AssignTo(Activity activity, DependencyProperty property, PublishContext context)
         {
-            throw new NotImplementedException("Publishing runs in issue 5.");
+            if (IsBound)
+            {
+                activity.SetBinding(property, new ActivityBind(context.ParentWorkflow.Name, Parameter.Variable.Name));
+            }
+            else if (Parameter.PrimitiveValue != null)
+            {
+                activity.SetValue(property, ConvertValue(Value, property.PropertyType));
+            }
         }
 
         public void RetrieveValue(Activity activity, DependencyProperty property, Guid listId, WorkflowVariableCollection variables)
         {
-            throw new NotImplementedException("Publishing runs in issue 5.");
+            var bind = activity.GetBinding(property);
+            if (bind != null)
+            {
+                Parameter.Variable = new NWWorkflowVariable { Name = bind.Path };
+            }
+            else if (Parameter.PrimitiveValue != null)
+            {
+                Parameter.PrimitiveValue.Value = Convert.ToString(activity.GetValue(property), CultureInfo.InvariantCulture);
+            }
         }
 
+        /// <summary>True when a variable is bound or the value converts to the type.</summary>
         public bool Validate(Type type, ActivityContext context)
         {
-            throw new NotImplementedException("Validation runs in issue 5.");
+            try
+            {
+                if (!IsBound)
+                {
+                    ConvertValue(Value, type);
+                }
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (InvalidCastException)
+            {
+                return false;
+            }
         }
     }
 

@@ -86,6 +86,12 @@ namespace Nintex.Workflow
         {
         }
 
+        /// <summary>Every registered action.</summary>
+        public static List<ActivityReference> GetActivities()
+        {
+            return NintexFolder.Read<ActivityReference>(File);
+        }
+
         public static ActivityReference FindByAdapter(string adapterType, string adapterAssembly)
         {
             return NintexFolder.Read<ActivityReference>(File).FirstOrDefault(a => a.AdapterType == adapterType && a.AdapterAssembly == adapterAssembly);

@@ -1,5 +1,5 @@
-// Stand-in for PowerShell's public types under Mono, where no engine runs. Running a runspace is
-// handed to the real engine in a .NET process (issue 5); until then those members throw.
+// Stand-in for PowerShell's public types under Mono, where no engine runs. Each runspace is handed
+// to the real engine in a .NET process (Engine.cs).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -95,16 +95,21 @@ namespace System.Management.Automation
 
     public class SessionStateProxy
     {
-        internal readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        readonly Runspaces.EngineRunspace runspace;
+
+        internal SessionStateProxy(Runspaces.EngineRunspace runspace)
+        {
+            this.runspace = runspace;
+        }
 
         public void SetVariable(string name, object value)
         {
-            throw new NotImplementedException("PowerShell runspaces run in issue 5.");
+            runspace.Channel.Request("set", "name", name, "value", runspace.Channel.Encode(value));
         }
 
         public object GetVariable(string name)
         {
-            throw new NotImplementedException("PowerShell runspaces run in issue 5.");
+            return runspace.Channel.Decode(runspace.Channel.Request("get", "name", name));
         }
     }
 }
@@ -274,7 +279,7 @@ namespace System.Management.Automation.Runspaces
     {
         public static Runspace CreateRunspace(PSHost host)
         {
-            throw new NotImplementedException("PowerShell runspaces run in issue 5.");
+            return new EngineRunspace(host);
         }
     }
 }

@@ -249,6 +249,9 @@ namespace System.Workflow.ComponentModel
 
         public Activity Activity { get; private set; }
 
+        /// <summary>The exception Execute threw, handed to HandleFault; null when it ran through.</summary>
+        public Exception Fault { get; private set; }
+
         public object GetService(Type serviceType)
         {
             return services.FirstOrDefault(serviceType.IsInstanceOfType);
@@ -272,6 +275,7 @@ namespace System.Workflow.ComponentModel
                 {
                     ex = ex.InnerException;
                 }
+                Fault = ex;
                 return Activity.HandleFault(this, ex);
             }
         }

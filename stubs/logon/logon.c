@@ -20,7 +20,7 @@ int LogonUser(const char *user, const char *domain, const char *password, int lo
     *token = 0;
     snprintf(account, sizeof account, "%s\\%s", domain ? domain : "", user ? user : "");
     if (path == NULL || password == NULL || (accounts = fopen(path, "r")) == NULL) {
-        errno = EACCES;
+        errno = 1326; /* ERROR_LOGON_FAILURE */
         return 0;
     }
     while (!found && fgets(line, sizeof line, accounts) != NULL) {
@@ -34,7 +34,7 @@ int LogonUser(const char *user, const char *domain, const char *password, int lo
     }
     fclose(accounts);
     if (!found) {
-        errno = EACCES;
+        errno = 1326; /* ERROR_LOGON_FAILURE */
         return 0;
     }
     *token = (intptr_t)getuid();

@@ -37,6 +37,7 @@ namespace GalvaTro.Tests
                 dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             }
             Repo = dir;
+            Environment.SetEnvironmentVariable("POWERSHELL_ENGINE", PathInRepo("stubs/PowerShellEngine/bin/Debug/PowerShellEngine.dll"));
             // The farm tool's wrapper deploys the hive before each run; the tests call the tool in-process.
             Process.Start(new ProcessStartInfo("bash", PathInRepo("stubs/deploy.sh")) { UseShellExecute = false }).WaitForExit();
         }
