@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="GalvaTro.Nintex.Debug.PowerActivityDebugPing, GalvaTro.Nintex.PowerActivity" %>
