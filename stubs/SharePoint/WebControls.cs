@@ -185,7 +185,6 @@ namespace Microsoft.SharePoint.WebControls
     public class SPRibbonPostBackEvent
     {
         public string Id { get; set; }
-        public object[] Arguments { get; set; }
     }
 
     /// <summary>A command whose handler posts {"id":"eventId"} back to its control.</summary>
@@ -195,7 +194,7 @@ namespace Microsoft.SharePoint.WebControls
             : base(id, null, enabledStatement)
         {
             var target = control is Page ? "__Page" : ((Control)control).UniqueID;
-            var argument = new JavaScriptSerializer().Serialize(new SPRibbonPostBackEvent { Id = eventId, Arguments = eventArguments });
+            var argument = "{\"id\":" + new JavaScriptSerializer().Serialize(eventId) + "}";
             HandlerStatement = "__doPostBack('" + target + "'," + new JavaScriptSerializer().Serialize(argument) + ");";
         }
 

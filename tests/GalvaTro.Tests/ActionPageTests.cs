@@ -177,7 +177,7 @@ namespace GalvaTro.Tests
             const string save = "{\"id\":\"Save\"}";
             var created = PostText(Module, Get(Module), "textBoxName", "mine", "ScriptContent", "function global:Mine { 1 }", "__EVENTTARGET", "__Page", "__EVENTARGUMENT", save);
             Assert.Contains("saved();", created);
-            Assert.Contains("Ribbon.PowerActivity.PowerModule.Edit.Actions.Save", created);
+            Assert.Contains("case \"Ribbon.PowerActivity.PowerModule.Edit.Actions.Save\": __doPostBack('__Page',\"{\\\"id\\\":\\\"Save\\\"}\");", created);
 
             var edit = Get(Module + "?name=mine");
             Assert.Contains("function global:Mine { 1 }", edit);
