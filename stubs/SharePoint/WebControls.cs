@@ -15,7 +15,6 @@ namespace Microsoft.Web.CommandUI
     public class Ribbon : WebControl
     {
         readonly HashSet<string> availableTabs = new HashSet<string>();
-        readonly HashSet<string> trimmed = new HashSet<string>();
 
         public bool Minimized { get; set; }
         public bool CommandUIVisible { get; set; }
@@ -33,7 +32,6 @@ namespace Microsoft.Web.CommandUI
 
         public void TrimById(string id)
         {
-            trimmed.Add(id);
             availableTabs.Remove(id);
         }
     }
@@ -55,10 +53,6 @@ namespace Microsoft.SharePoint.WebControls
 
     public class ScriptLink : Control
     {
-        public string Name { get; set; }
-        public bool LoadAfterUI { get; set; }
-        public bool Localizable { get; set; }
-
         /// <summary>Includes the script in the page; a bare name is looked up in the layouts folder.</summary>
         public static void RegisterScriptAfterUI(Page page, string name, bool localizable, bool defer)
         {
@@ -72,7 +66,6 @@ namespace Microsoft.SharePoint.WebControls
     public class InputFormSection : UserControl
     {
         public string Title { get; set; }
-        public string Description { get; set; }
         public bool Collapsed { get; set; }
 
         protected override void Render(HtmlTextWriter writer)

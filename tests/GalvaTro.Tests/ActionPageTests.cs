@@ -276,10 +276,8 @@ namespace GalvaTro.Tests
             store.Update();
             var refused = Upload("flow.uda", Uda(Action("First", "Write-Host 1", "")));
             Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
-            Assert.Contains(PowerActivityConstantsAccessDenied, refused.Content.ReadAsStringAsync().Result);
+            Assert.Contains("Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.", refused.Content.ReadAsStringAsync().Result);
         }
-
-        const string PowerActivityConstantsAccessDenied = "Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.";
 
         [Fact]
         public void P11_DialogRefusesWithoutAValidLicenceAndValidatesAccounts()
