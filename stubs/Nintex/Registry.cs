@@ -81,26 +81,35 @@ namespace Nintex.Workflow
     public static class ActivityReferenceCollection
     {
         const string File = "activities.xml";
+        static List<ActivityReference> cache;
 
+        /// <summary>The registered actions as this process last read or wrote them.</summary>
+        static List<ActivityReference> Cache
+        {
+            get { return cache ?? (cache = NintexFolder.Read<ActivityReference>(File)); }
+        }
+
+        /// <summary>Reads the farm's registry again, with the changes other processes made.</summary>
         public static void RefreshActivityCache()
         {
+            cache = NintexFolder.Read<ActivityReference>(File);
         }
 
         /// <summary>Every registered action.</summary>
         public static List<ActivityReference> GetActivities()
         {
-            return NintexFolder.Read<ActivityReference>(File);
+            return new List<ActivityReference>(Cache);
         }
 
         public static ActivityReference FindByAdapter(string adapterType, string adapterAssembly)
         {
-            return NintexFolder.Read<ActivityReference>(File).FirstOrDefault(a => a.AdapterType == adapterType && a.AdapterAssembly == adapterAssembly);
+            return Cache.FirstOrDefault(a => a.AdapterType == adapterType && a.AdapterAssembly == adapterAssembly);
         }
 
         public static ActivityReference FindByAdapter(Activities.Adapters.GenericRenderingAction adapter)
         {
             var type = adapter.GetType();
-            return NintexFolder.Read<ActivityReference>(File).FirstOrDefault(a =>
+            return Cache.FirstOrDefault(a =>
                 a.AdapterType == type.FullName && new System.Reflection.AssemblyName(a.AdapterAssembly).Name == type.Assembly.GetName().Name);
         }
 
@@ -112,7 +121,7 @@ namespace Nintex.Workflow
             var id = all.Count == 0 ? 1 : all.Max(a => a.ActivityId) + 1;
             all.Add(Create(id, name, description, category, activityAssembly, activityType, adapterAssembly, adapterType, handlerUrl,
                 configPage, renderBehaviour, icon, toolboxIcon, warningIcon, quickAccess, listTypeFilter));
-            NintexFolder.Write(File, all);
+            NintexFolder.Write(File, cache = all);
         }
 
         public static void UpdateActivity(int activityId, string name, string description, string category, string activityAssembly, string activityType,
@@ -127,14 +136,14 @@ namespace Nintex.Workflow
             }
             all[index] = Create(activityId, name, description, category, activityAssembly, activityType, adapterAssembly, adapterType, handlerUrl,
                 configPage, renderBehaviour, icon, toolboxIcon, warningIcon, quickAccess, listTypeFilter);
-            NintexFolder.Write(File, all);
+            NintexFolder.Write(File, cache = all);
         }
 
         public static void RemoveAction(int activityId)
         {
             var all = NintexFolder.Read<ActivityReference>(File);
             all.RemoveAll(a => a.ActivityId == activityId);
-            NintexFolder.Write(File, all);
+            NintexFolder.Write(File, cache = all);
         }
 
         static ActivityReference Create(int id, string name, string description, string category, string activityAssembly, string activityType,
