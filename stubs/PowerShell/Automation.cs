@@ -81,16 +81,6 @@ namespace System.Management.Automation
 
     public class ProgressRecord
     {
-        public ProgressRecord(int activityId, string activity, string statusDescription)
-        {
-            ActivityId = activityId;
-            Activity = activity;
-            StatusDescription = statusDescription;
-        }
-
-        public int ActivityId { get; private set; }
-        public string Activity { get; private set; }
-        public string StatusDescription { get; private set; }
     }
 
     public class SessionStateProxy
@@ -141,8 +131,6 @@ namespace System.Management.Automation.Host
         }
 
         public string Name { get; private set; }
-        public string Label { get; set; }
-        public string HelpMessage { get; set; }
     }
 
     public abstract class PSHostRawUserInterface

@@ -120,7 +120,6 @@ namespace Microsoft.SharePoint.WebControls
         }
 
         public string Key { get; set; }
-        public string DisplayText { get; set; }
         public Hashtable EntityData { get; set; }
     }
 
@@ -139,7 +138,7 @@ namespace Microsoft.SharePoint.WebControls
                 var result = new ArrayList();
                 foreach (var login in (Text ?? "").Split(';').Select(l => l.Trim()).Where(l => l.Length > 0))
                 {
-                    var entity = new PickerEntity { Key = login, DisplayText = login };
+                    var entity = new PickerEntity { Key = login };
                     entity.EntityData[PeopleEditorEntityDataKeys.AccountName] = login;
                     entity.EntityData[PeopleEditorEntityDataKeys.PrincipalType] = "User";
                     result.Add(entity);

@@ -156,11 +156,6 @@ namespace System.Workflow.ComponentModel
             ActivityBind bind;
             return bindings.TryGetValue(dependencyProperty, out bind) ? bind : null;
         }
-
-        public bool IsBindingSet(DependencyProperty dependencyProperty)
-        {
-            return bindings.ContainsKey(dependencyProperty);
-        }
     }
 
     public class Activity : DependencyObject
