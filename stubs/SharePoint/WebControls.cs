@@ -1,5 +1,5 @@
 // Stand-in for SharePoint's page base classes, form controls, people picker and ribbon. The
-// ribbon is shown as plain buttons that run each command's handler.
+// ribbon is shown as plain buttons that run each command through the page manager (SP.Ribbon.js).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -179,15 +179,15 @@ namespace Microsoft.SharePoint.WebControls
         public string Id { get; set; }
     }
 
-    /// <summary>A command whose handler posts {"id":"eventId"} back to its control.</summary>
+    /// <summary>A command whose handler posts {"id":"eventId"} back to its control; its page renders the post-back script.</summary>
     public class SPRibbonPostBackCommand : SPRibbonCommand
     {
         public SPRibbonPostBackCommand(string id, IPostBackEventHandler control, string eventId, object[] eventArguments, string enabledStatement)
             : base(id, null, enabledStatement)
         {
-            var target = control is Page ? "__Page" : ((Control)control).UniqueID;
+            var page = control as Page ?? ((Control)control).Page;
             var argument = "{\"id\":" + new JavaScriptSerializer().Serialize(eventId) + "}";
-            HandlerStatement = "__doPostBack('" + target + "'," + new JavaScriptSerializer().Serialize(argument) + ");";
+            HandlerStatement = page.ClientScript.GetPostBackEventReference((Control)control, argument);
         }
 
         public static SPRibbonPostBackEvent DeserializePostBackEvent(string eventArgument)
@@ -242,9 +242,9 @@ namespace Microsoft.SharePoint.WebControls
             var buttons = new StringBuilder();
             foreach (var c in commands.Where(c => !string.IsNullOrEmpty(c.HandlerStatement)))
             {
-                body.Append("case " + Quote(c.Id) + ": " + c.HandlerStatement + " break;");
-                buttons.Append("<input type=\"button\" class=\"ribbon-command\" value=\"" + HttpUtility.HtmlAttributeEncode(c.Id) +
-                    "\" onclick=\"" + HttpUtility.HtmlAttributeEncode(functionName + "(" + Quote(c.Id) + ")") + "\" />");
+                body.Append("case " + Quote(c.Id) + ": " + c.HandlerStatement + "; break;");
+                buttons.Append("<input type=\"button\" class=\"ribbon-command\" disabled=\"disabled\" value=\"" + HttpUtility.HtmlAttributeEncode(c.Id) +
+                    "\" onclick=\"" + HttpUtility.HtmlAttributeEncode("SP.Ribbon.PageManager.get_instance().executeRootCommand(" + Quote(c.Id) + ")") + "\" />");
             }
             body.Append("}}");
             page.ClientScript.RegisterClientScriptBlock(typeof(SPRibbonScriptManager), functionName, body.ToString(), true);

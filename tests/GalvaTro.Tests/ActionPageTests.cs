@@ -177,7 +177,10 @@ namespace GalvaTro.Tests
             const string save = "{\"id\":\"Save\"}";
             var created = PostText(Module, Get(Module), "textBoxName", "mine", "ScriptContent", "function global:Mine { 1 }", "__EVENTTARGET", "__Page", "__EVENTARGUMENT", save);
             Assert.Contains("saved();", created);
-            Assert.Contains("case \"Ribbon.PowerActivity.PowerModule.Edit.Actions.Save\": __doPostBack('__Page',\"{\\\"id\\\":\\\"Save\\\"}\");", created);
+            // In a browser the ribbon's Save posts back through ASP.NET's post-back script, and each handler statement ends before its break.
+            Assert.Contains("window.__doPostBack = function", created);
+            Assert.Contains("case \"Ribbon.PowerActivity.PowerModule.Edit.Actions.Save\": __doPostBack('__Page','{\"id\":\"Save\"}'); break;", created);
+            Assert.Contains("startPowerGui(); break;", created);
 
             var edit = Get(Module + "?name=mine");
             Assert.Contains("function global:Mine { 1 }", edit);
