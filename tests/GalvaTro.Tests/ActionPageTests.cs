@@ -109,11 +109,13 @@ namespace GalvaTro.Tests
             var page = Get(Settings);
             Assert.Contains("<span id=\"LbProductVersion\">2.1.1.0</span>", page);
             Assert.Contains("value=\"GALVATRO\\admin\"", page);
+            Assert.Contains("Licence: not valid</p>", page);
 
             var saved = Post(Settings, page, "CheckBoxImpersonatingInActivity", "on", "TextBoxUserName", "GALVATRO\\runner", "TextBoxPassword", "s3cret",
                 "peopleEditorDesigners", "GALVATRO\\designer; GALVATRO\\admin", "ButtonSaveConfiguration", "Save");
 
             Assert.Equal(HttpStatusCode.Found, saved.StatusCode);
+            Assert.Contains(Settings, Get(saved.Headers.Location.OriginalString));
             var store = PowerActivityStore.GetStore();
             Assert.Equal(new[] { "GALVATRO\\designer", "GALVATRO\\admin" }, store.PowerActivityDesigners.Keys);
             Assert.Equal("User", store.PowerActivityDesigners["GALVATRO\\designer"]);

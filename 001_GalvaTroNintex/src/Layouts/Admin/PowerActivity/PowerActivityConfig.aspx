@@ -33,6 +33,7 @@
 <asp:Label ID="LabelMessage" runat="server" />
 <asp:Label ID="LabelErrorMessage" runat="server" ForeColor="Red" />
 <p>Version <asp:Label ID="LbProductVersion" runat="server" /></p>
+<p>Licence: <%= IsLicenseValid ? "valid" : "not valid" %><%= IsTrial ? " (trial)" : "" %></p>
 <SharePoint:InputFormCheckBox ID="CheckBoxImpersonateAsSystem" runat="server" Text="Run scripts as the system account" />
 <SharePoint:InputFormControl ID="InputFormControlUserName" runat="server" LabelText="Account (DOMAIN\user)">
   <SharePoint:InputFormTextBox ID="TextBoxUserName" runat="server" />
