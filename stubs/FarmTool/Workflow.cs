@@ -61,7 +61,8 @@ namespace FarmTool
     {
         /// <summary>
         /// Configures the action with the script and settings (varN=value binds varN to a workflow variable,
-        /// errors=A,B captures errors into A and B, other names set that parameter), publishes and runs it.
+        /// errors=A,B captures errors into A and B, list=ID item=ID run the workflow on that list item, other
+        /// names set that parameter), publishes and runs it.
         /// </summary>
         public static PublishedWorkflow Run(string scriptFile, IEnumerable<string> settings, TextWriter output)
         {
@@ -77,6 +78,8 @@ namespace FarmTool
             var config = adapter.GetDefaultConfig(new GetDefaultConfigContext());
             var parameters = config.Parameters.ToDictionary(p => p.Name);
             parameters["script"].PrimitiveValue.Value = File.ReadAllText(scriptFile);
+            var listId = string.Empty;
+            var itemId = 0;
             foreach (var setting in settings)
             {
                 var name = setting.Substring(0, setting.IndexOf('='));
@@ -87,6 +90,14 @@ namespace FarmTool
                     config.ErrorHandling = new ErrorHandling { CaptureErrors = true, ErrorOccurredVariable = names[0], ErrorMessageVariable = names[1] };
                     workflow[names[0]] = null;
                     workflow[names[1]] = null;
+                }
+                else if (name == "list")
+                {
+                    listId = value;
+                }
+                else if (name == "item")
+                {
+                    itemId = int.Parse(value);
                 }
                 else if (!parameters.ContainsKey(name))
                 {
@@ -125,7 +136,7 @@ namespace FarmTool
                     ? "{WorkflowVariable:" + parameter.Variable.Name + "}" : parameter.PrimitiveValue == null ? "" : parameter.PrimitiveValue.Value);
             }
 
-            workflow.__context = new WorkflowContext { Site = web.Site, Web = web, ListId = string.Empty, WorkflowInstanceId = workflow.WorkflowInstanceId };
+            workflow.__context = new WorkflowContext { Site = web.Site, Web = web, ListId = listId, ItemId = itemId, WorkflowInstanceId = workflow.WorkflowInstanceId };
             var services = new RuntimeServices(output);
             var execution = new ActivityExecutionContext(activity, services);
             var status = execution.Run();

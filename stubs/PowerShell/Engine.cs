@@ -367,6 +367,13 @@ namespace System.Management.Automation.Runspaces
                 case "dt": return DateTime.Parse((string)v, Globalization.CultureInfo.InvariantCulture, Globalization.DateTimeStyles.RoundtripKind);
                 case "g": return new Guid((string)v);
                 case "arr": return ((ArrayList)v).Cast<object>().Select(Decode).ToArray();
+                case "map":
+                    var table = new Hashtable();
+                    foreach (ArrayList pair in (ArrayList)v)
+                    {
+                        table[Decode(pair[0])] = Decode(pair[1]);
+                    }
+                    return table;
                 case "wrap": return new PSObject(Decode(v));
                 case "ps": return new PSObject((string)v);
                 case "ref": return objects[Convert.ToInt64(v)];

@@ -228,6 +228,7 @@ namespace PowerShellEngine
                 case DateTime dt: return new JsonObject { ["t"] = "dt", ["v"] = dt.ToString("o") };
                 case Guid g: return new JsonObject { ["t"] = "g", ["v"] = g.ToString() };
                 case IList list: return new JsonObject { ["t"] = "arr", ["v"] = new JsonArray(list.Cast<object>().Select(Encode).ToArray()) };
+                case IDictionary map: return new JsonObject { ["t"] = "map", ["v"] = new JsonArray(map.Keys.Cast<object>().Select(k => (JsonNode)new JsonArray(Encode(k), Encode(map[k]))).ToArray()) };
                 default: return new JsonObject { ["t"] = "ps", ["v"] = value.ToString() };
             }
         }

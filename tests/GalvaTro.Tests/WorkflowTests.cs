@@ -15,7 +15,7 @@ using P = GalvaTro.ProductLicensing.Validator.BusinessLogic;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>Designing, publishing and running the action through the real PowerShell engine (jobs P4-P7, P13).</summary>
+    /// <summary>Designing, publishing and running the action through the real PowerShell engine (jobs P4-P7, P13, P14).</summary>
     public class WorkflowTests
     {
         const string DoubleScript = "$var2 = [int]$var1 * 2; Write-Host \"doubled $var1\"; Write-Warning \"careful\"";
@@ -118,6 +118,19 @@ namespace GalvaTro.Tests
             Assert.Equal("Hello from the core PowerModule", Run("Add-PowerModule core; $var1 = Get-PowerModuleGreeting", "var1=x")["var1"]);
             Assert.Equal("x", Run("$var1 = 'y'; Add-PowerModule nothere", "var1=x")["var1"]);
             Assert.Contains("PowerModule nothere has not been found.", output.ToString());
+        }
+
+        [Fact]
+        public void P14_AScriptUpdatesTheWorkflowsListItemAndFailsWithoutOne()
+        {
+            const string list = "6f1b6c0e-3a51-4c9e-9d1e-1f2a3b4c5d6e";
+            var workflow = Run("$this.UpdateListItem($item, @{ Title = \"Done\"; Count = 3 }); $var1 = \"$($list.ID)/$($item.ID)\"", "var1=x", "list=" + list, "item=7");
+
+            Assert.Equal(list + "/7", workflow["var1"]);
+            Assert.Matches("list item " + list + "/7 updated: (Title=Done, Count=3|Count=3, Title=Done)\n", output.ToString());
+
+            Run("$this.UpdateListItem($item, @{ Title = \"Done\" })");
+            Assert.Contains("Run: faulted (Exception calling \"UpdateListItem\" with \"2\" argument(s): \"Object reference not set", output.ToString());
         }
 
         [Fact]
