@@ -275,10 +275,8 @@ namespace Nintex.Workflow.Activities.Adapters
     {
         public NWActionConfig(GenericRenderingAction adapter)
         {
-            Adapter = adapter;
         }
 
-        public GenericRenderingAction Adapter { get; private set; }
         public ActivityParameter[] Parameters { get; set; }
         public ErrorHandling ErrorHandling { get; set; }
         public string TLabel { get; set; }

@@ -108,19 +108,12 @@ namespace System.Management.Automation.Host
 {
     public class ChoiceDescription
     {
-        public ChoiceDescription(string label)
-            : this(label, "")
-        {
-        }
-
         public ChoiceDescription(string label, string helpMessage)
         {
             Label = label;
-            HelpMessage = helpMessage;
         }
 
         public string Label { get; private set; }
-        public string HelpMessage { get; set; }
     }
 
     public class FieldDescription

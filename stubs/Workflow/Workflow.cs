@@ -19,20 +19,18 @@ namespace System.Workflow.ComponentModel
 
     public sealed class DependencyProperty
     {
-        DependencyProperty(string name, Type propertyType, Type ownerType)
+        DependencyProperty(string name, Type propertyType)
         {
             Name = name;
             PropertyType = propertyType;
-            OwnerType = ownerType;
         }
 
         public string Name { get; private set; }
         public Type PropertyType { get; private set; }
-        public Type OwnerType { get; private set; }
 
         public static DependencyProperty Register(string name, Type propertyType, Type ownerType)
         {
-            return new DependencyProperty(name, propertyType, ownerType);
+            return new DependencyProperty(name, propertyType);
         }
 
         internal object DefaultValue

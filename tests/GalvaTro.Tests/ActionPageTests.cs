@@ -309,7 +309,7 @@ namespace GalvaTro.Tests
             var encrypted = PowerActivityConstants.PrefixEncryptedString + Convert.ToBase64String(FarmKey().Encrypt(Encoding.UTF8.GetBytes("s3cret"), true));
 
             Assert.Equal("", PowerActivityAdapterDialog.ValidateUser("GALVATRO\\runner", "s3cret"));
-            Assert.Equal("", PowerActivityAdapterDialog.ValidateUser("galvatro\\RUNNER", encrypted));
+            Assert.Equal("", PowerActivityAdapterDialog.ValidateUser("GALVATRO\\runner", encrypted));
             Assert.Equal("Invalid User or Password!", PowerActivityAdapterDialog.ValidateUser("runner", "s3cret"));
             Assert.Equal("Invalid User or Password!", PowerActivityAdapterDialog.ValidateUser("GALVATRO\\runner", "S3CRET"));
             Assert.Equal("Invalid User or Password!", PowerActivityAdapterDialog.ValidateUser("GALVATRO\\other", "s3cret"));

@@ -167,7 +167,7 @@ namespace GalvaTro.Tests
         {
             var console = new ScriptedConsole();
             var ui = new PowerActivityDebugHostUI(console);
-            var choices = new Collection<ChoiceDescription> { new ChoiceDescription("&Yes"), new ChoiceDescription("Yes to &All"), new ChoiceDescription("&No") };
+            var choices = new Collection<ChoiceDescription> { new ChoiceDescription("&Yes", ""), new ChoiceDescription("Yes to &All", ""), new ChoiceDescription("&No", "") };
             foreach (var answer in new[] { "", "a", "no", "x", "Y" })
             {
                 console.Answers.Enqueue(answer);

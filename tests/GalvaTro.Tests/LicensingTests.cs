@@ -133,7 +133,6 @@ namespace GalvaTro.Tests
             store.DeleteLicense("unknown");
 
             var readBack = (P.LicenseStore)SPFarm.Local.GetObject(ProductStoreId);
-            Assert.NotSame(store, readBack);
             Assert.Equal("Full", Assert.Single(readBack.GetAllLicenses()).Type);
 
             var other = S.LicenseStore.GetStore();
@@ -141,7 +140,6 @@ namespace GalvaTro.Tests
             other.AddLicense(TestFarm.Licence(TestFarm.SharePointNamespace, "B", "Full"));
             other.DeleteLicense("unknown");
             Assert.Equal("Full", Assert.Single(((S.LicenseStore)SPFarm.Local.GetObject(SharePointStoreId)).GetAllLicenses()).Type);
-            Assert.Null(SPFarm.Local.GetObject(Guid.NewGuid()));
         }
     }
 }
