@@ -73,11 +73,9 @@ namespace Nintex.Workflow
         Activity activity;
         internal DateTime Started;
 
-        public WorkflowContext Context { get; private set; }
-
         public static NWWorkflowContext GetContext(WorkflowContext context, Activity activity)
         {
-            return new NWWorkflowContext { Context = context, activity = activity };
+            return new NWWorkflowContext { activity = activity };
         }
 
         /// <summary>Replaces each {WorkflowVariable:name} token with that workflow variable's value.</summary>

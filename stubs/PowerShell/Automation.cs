@@ -51,14 +51,6 @@ namespace System.Management.Automation
 
     public sealed class PSCredential
     {
-        public PSCredential(string userName, SecureString password)
-        {
-            UserName = userName;
-            Password = password;
-        }
-
-        public string UserName { get; private set; }
-        public SecureString Password { get; private set; }
     }
 
     [Flags]

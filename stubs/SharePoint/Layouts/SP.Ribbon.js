@@ -13,7 +13,7 @@ SP.Ribbon.PageManager = {
         },
         executeRootCommand: function (commandId) {
             var component = this.componentFor(commandId);
-            return component ? component.handleCommand(commandId, {}, 0) : false;
+            return component ? component.handleCommand(commandId) : false;
         },
         refreshCommandUI: function () {
             var buttons = document.querySelectorAll("input.ribbon-command");
