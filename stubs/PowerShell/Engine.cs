@@ -304,7 +304,7 @@ namespace System.Management.Automation.Runspaces
                 value is DateTime || value is Guid || value is Enum;
         }
 
-        /// <summary>Plain values by value; any other object by a reference the engine turns into a calling stand-in.</summary>
+        /// <summary>Plain values, lists and hashtables by value; any other object by a reference the engine turns into a calling stand-in.</summary>
         internal object Encode(object value)
         {
             if (value == null)
@@ -332,6 +332,11 @@ namespace System.Management.Automation.Runspaces
             if (list != null)
             {
                 return new Dictionary<string, object> { { "t", "arr" }, { "v", list.Cast<object>().Select(Encode).ToArray() } };
+            }
+            var table = value as Hashtable;
+            if (table != null)
+            {
+                return new Dictionary<string, object> { { "t", "map" }, { "v", table.Keys.Cast<object>().Select(k => new[] { Encode(k), Encode(table[k]) }).ToArray() } };
             }
             var id = objects.FirstOrDefault(o => ReferenceEquals(o.Value, value)).Key;
             if (id == 0)

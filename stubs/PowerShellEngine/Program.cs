@@ -251,6 +251,7 @@ namespace PowerShellEngine
                 case "dt": return DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 case "g": return Guid.Parse((string)v);
                 case "arr": return ((JsonArray)v).Select(Decode).ToArray();
+                case "map": return new Hashtable(((JsonArray)v).ToDictionary(pair => Decode(pair[0]), pair => Decode(pair[1])));
                 case "wrap": return new PSObject(Decode(v));
                 case "ps": return new PSObject((string)v);
                 case "ref": return Proxy((long)v, (string)node["type"], (JsonArray)node["methods"], (JsonArray)node["properties"]);

@@ -106,10 +106,21 @@ namespace GalvaTro.Tests
                 var ping = host.Client.GetStringAsync("_layouts/15/NintexWorkflow/CustomActions/DOPowerActivity/DebugPing.aspx?debugUrl=" + Uri.EscapeDataString(console.Url)).Result;
                 Assert.Equal("Okay", ping);
                 Assert.Contains("ping received.", console.Shown);
+
+                var unsigned = Run("$var2 = 1", "var1=21", "var2=0", "debug=true", "debugUrl=" + console.Url, "debugOptions=-trace 0; $var1 = 5");
+                Assert.Equal("21", unsigned["var1"]);
+
+                var nobody = host.Client.GetStringAsync("_layouts/15/NintexWorkflow/CustomActions/DOPowerActivity/DebugPing.aspx?debugUrl=http://127.0.0.1:9/debug").Result;
+                Assert.NotEqual("Okay", nobody);
+                Assert.NotEmpty(nobody);
+
+                var store = PowerActivityStore.GetStore();
+                store.PowerActivityDesigners = new Dictionary<string, string> { { "GALVATRO\\designer", "User" } };
+                store.Update();
+                var refused = host.Client.GetAsync("_layouts/15/NintexWorkflow/CustomActions/DOPowerActivity/DebugPing.aspx?debugUrl=" + Uri.EscapeDataString(console.Url)).Result;
+                Assert.Contains("Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.", refused.Content.ReadAsStringAsync().Result);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(console.Shown, "ping received."));
             }
-            var nobody = host.Client.GetStringAsync("_layouts/15/NintexWorkflow/CustomActions/DOPowerActivity/DebugPing.aspx?debugUrl=http://127.0.0.1:9/debug").Result;
-            Assert.NotEqual("Okay", nobody);
-            Assert.NotEmpty(nobody);
         }
 
         [Fact]

@@ -15,7 +15,10 @@ namespace GalvaTro.Nintex.Debug
         {
             LicenseManager.ValidateFeatureLicense(PowerActivityConstants.FeatureId, true);
 
-            PowerActivityUtility.EnsureDesignRight();
+            if (!PowerActivityUtility.EnsureDesignRight())
+            {
+                throw new UnauthorizedAccessException(PowerActivityConstants.AccessDeniedMessage);
+            }
 
             try
             {
@@ -32,6 +35,7 @@ namespace GalvaTro.Nintex.Debug
                 IPowerActivityDebug debugConsole = myChannelFactory.CreateChannel();
 
                 debugConsole.Write(DateTime.Now.ToString() + " ping received.\n", ConsoleColor.Gray, ConsoleColor.White);
+                myChannelFactory.Close();
 
                 Response.Write("Okay");
             }

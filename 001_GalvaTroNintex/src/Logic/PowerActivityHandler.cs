@@ -330,8 +330,17 @@ namespace GalvaTro.Nintex.Logic
 
                 if (!string.IsNullOrEmpty(parentActivity.DebugOptions))
                 {
-                    scriptBuilder.Append("Set-PSDebug ");
-                    scriptBuilder.Append(parentActivity.DebugOptions);
+                    // The signature does not cover the debug options, so they reach Set-PSDebug
+                    // as named parameters ("-trace 1 -step"), never as script text.
+                    Hashtable debugOptions = new Hashtable();
+                    string[] options = parentActivity.DebugOptions.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    for (int i = 0; i < options.Length; i++)
+                    {
+                        string name = options[i].TrimStart('-');
+                        debugOptions[name] = i + 1 < options.Length && !options[i + 1].StartsWith("-") ? (object)options[++i] : true;
+                    }
+                    parentActivity.Runspace.SessionStateProxy.SetVariable("debugOptions", debugOptions);
+                    scriptBuilder.Append("Set-PSDebug @debugOptions");
                     scriptBuilder.Append("\n");
                 }
             }
