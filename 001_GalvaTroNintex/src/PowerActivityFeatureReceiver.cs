@@ -224,7 +224,7 @@ namespace GalvaTro.Nintex
                 }
             }
 
-            store.PowerModules.Clear();
+            store.PowerModules?.Clear();
             store.PowerModuleObjects = node;
             store.Update();
             Logger.LogInfo(String.Format("Migrated {0} existing PowerModules", store.PowerModuleObjects.Count));

@@ -118,10 +118,12 @@ namespace GalvaTro.Tests
 #pragma warning restore 612, 618
         }
 
-        [Fact]
-        public void UpgradeWithoutOldModulesOnlyRenamesAndIsNotRepeatedOnceCurrent()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UpgradeWithoutOldModulesOnlyRenamesAndIsNotRepeatedOnceCurrent(bool noDictionary)
         {
-            ActivateOldRelease(new Dictionary<string, string>());
+            ActivateOldRelease(noDictionary ? null : new Dictionary<string, string>());
 
             Run("upgrade");
 
