@@ -304,9 +304,10 @@ namespace GalvaTro.Nintex {
             // The activation check runs before the empty-script exit, so even a no-op run still
             // goes through it.
             ActivityActivationReference.IsAllowed(this, __Context.Web);
-            // An empty script closes the activity without verifying a signature and without
-            // logging the progress end.
+            // An empty script closes the activity without verifying a signature, after logging
+            // the progress end.
             if(string.IsNullOrEmpty(Script)) {
+                LogProgressEnd(nWContext, execution__Context);
                 return ActivityExecutionStatus.Closed;
             }
             var powerAction = new PowerActivityHandler(this);

@@ -161,7 +161,7 @@ namespace GalvaTro.Tests
         {
             Run("");
             Assert.Contains("Run: Closed", output.ToString());
-            Assert.DoesNotContain("history:", output.ToString());
+            Assert.Contains("ended at", output.ToString());
 
             P.LicenseStore.GetStore().DeleteLicense(PowerActivityConstants.FeatureId.ToString());
             Assert.Equal("No license file found!", Assert.Throws<FileNotFoundException>(() => Run("1")).Message);

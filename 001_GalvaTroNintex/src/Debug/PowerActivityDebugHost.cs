@@ -166,6 +166,10 @@ namespace GalvaTro.Nintex.Debug
                         break;
                     }
 
+                    if (nestedPipeline != null)
+                    {
+                        nestedPipeline.Dispose();
+                    }
                     nestedPipeline = powerActivity.Runspace.CreateNestedPipeline();
                     nestedPipeline.Commands.AddScript(readLine);
                     nestedPipeline.Commands.Add("out-host");

@@ -50,9 +50,10 @@ namespace GalvaTro.Nintex.Host
 
         public override void ExitNestedPrompt() { }
 
+        private readonly Guid _instanceId = Guid.NewGuid();
         public override Guid InstanceId
         {
-            get { return Guid.NewGuid(); }
+            get { return _instanceId; }
         }
 
         public override string Name

@@ -217,10 +217,12 @@ namespace GalvaTro.Nintex.Logic
         {
             if (parentActivity.Store.PowerModuleObjects != null && PowerModuleHandler.DoesPowerModuleAlreadyExist(parentActivity.Store, name))
             {
-                Pipeline importModulePipeline = parentActivity.Runspace.CreateNestedPipeline();
-                PowerModule module = PowerModuleHandler.GetPowerModuleByName(parentActivity.Store.PowerModuleObjects, name);
-                importModulePipeline.Commands.AddScript(module.PowerShellScript);
-                importModulePipeline.Invoke();
+                using (Pipeline importModulePipeline = parentActivity.Runspace.CreateNestedPipeline())
+                {
+                    PowerModule module = PowerModuleHandler.GetPowerModuleByName(parentActivity.Store.PowerModuleObjects, name);
+                    importModulePipeline.Commands.AddScript(module.PowerShellScript);
+                    importModulePipeline.Invoke();
+                }
             }
             else
             {
