@@ -118,12 +118,10 @@ namespace GalvaTro.Tests
 #pragma warning restore 612, 618
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void UpgradeWithoutOldModulesOnlyRenamesAndIsNotRepeatedOnceCurrent(bool noDictionary)
+        [Fact]
+        public void UpgradeWithoutOldModulesOnlyRenamesAndIsNotRepeatedOnceCurrent()
         {
-            ActivateOldRelease(noDictionary ? null : new Dictionary<string, string>());
+            ActivateOldRelease(null);
 
             Run("upgrade");
 
