@@ -295,10 +295,10 @@ namespace GalvaTro.Nintex {
         /// dialog's false, and comes before any work; the context and store are set before the
         /// handler reads them.
         /// </summary>
-        protected override ActivityExecutionStatus Execute(ActivityExecutionContext execution__Context) {
+        protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext) {
             LicenseManager.ValidateFeatureLicense(PowerActivityConstants.FeatureId, true);
             var nWContext = NWWorkflowContext.GetContext(__Context, this);
-            ExecutionContext = execution__Context;
+            ExecutionContext = executionContext;
             Store = PowerActivityStore.GetStore();
             LogProgressStart(nWContext);
             // The activation check runs before the empty-script exit, so even a no-op run still
@@ -307,7 +307,7 @@ namespace GalvaTro.Nintex {
             // An empty script closes the activity without verifying a signature, after logging
             // the progress end.
             if(string.IsNullOrEmpty(Script)) {
-                LogProgressEnd(nWContext, execution__Context);
+                LogProgressEnd(nWContext, executionContext);
                 return ActivityExecutionStatus.Closed;
             }
             var powerAction = new PowerActivityHandler(this);
@@ -315,7 +315,7 @@ namespace GalvaTro.Nintex {
             // run.
             powerAction.VerifySignature();
             powerAction.Invoke();
-            LogProgressEnd(nWContext, execution__Context);
+            LogProgressEnd(nWContext, executionContext);
             return ActivityExecutionStatus.Closed;
         }
 

@@ -247,9 +247,9 @@ namespace GalvaTro.Nintex.Logic
         /// <summary>
         /// Creates the activity runspace.
         /// </summary>
-        /// <param name="execution__Context">Execution context.</param>
+        /// <param name="executionContext">Execution context.</param>
         /// <param name="debugHost">Debug host.</param>
-        private void CreateActivityRunspace(ActivityExecutionContext execution__Context, ref PowerActivityDebugHost debugHost)
+        private void CreateActivityRunspace(ActivityExecutionContext executionContext, ref PowerActivityDebugHost debugHost)
         {
             SPSite site = parentActivity.__Context.Site;
             SPWeb web = parentActivity.__Context.Web;
@@ -272,7 +272,7 @@ namespace GalvaTro.Nintex.Logic
             }
             else
             {
-                PowerActivityHost host = new PowerActivityHost(parentActivity.__Context, execution__Context.GetService<ISharePointService>());
+                PowerActivityHost host = new PowerActivityHost(parentActivity.__Context, executionContext.GetService<ISharePointService>());
                 this.parentActivity.Runspace = RunspaceFactory.CreateRunspace(host);
             }
 
@@ -293,9 +293,9 @@ namespace GalvaTro.Nintex.Logic
                 }
             }
 
-            this.parentActivity.Runspace.SessionStateProxy.SetVariable("sharePointService", execution__Context.GetService<ISharePointService>());
-            this.parentActivity.Runspace.SessionStateProxy.SetVariable("taskService", execution__Context.GetService<ITaskService>());
-            this.parentActivity.Runspace.SessionStateProxy.SetVariable("listItemService", execution__Context.GetService<IListItemService>());
+            this.parentActivity.Runspace.SessionStateProxy.SetVariable("sharePointService", executionContext.GetService<ISharePointService>());
+            this.parentActivity.Runspace.SessionStateProxy.SetVariable("taskService", executionContext.GetService<ITaskService>());
+            this.parentActivity.Runspace.SessionStateProxy.SetVariable("listItemService", executionContext.GetService<IListItemService>());
 
             // Set variables collection
             this.parentActivity.Runspace.SessionStateProxy.SetVariable("var1", parentActivity.Variable1);
