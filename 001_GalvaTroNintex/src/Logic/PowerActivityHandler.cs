@@ -314,13 +314,7 @@ namespace GalvaTro.Nintex.Logic
 
             // Prepare script
             StringBuilder scriptBuilder = new StringBuilder();
-            scriptBuilder.Append(@"
-			function global:Add-PowerModule([string]$name=$(throw 'Parameter -name is missing!'))
-			{
-				$this.ImportPowerModule($name)
-			}  
-			$ErrorActionPreference = 'Stop'
-			");
+            scriptBuilder.Append(PowerActivityConstants.CoreScript);
 
             // fix for non english systems, space will break the parsing
             scriptBuilder.Append("\n");
