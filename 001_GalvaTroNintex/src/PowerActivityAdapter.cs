@@ -133,18 +133,18 @@ namespace GalvaTro.Nintex
             // so a password that was already stored as "encrypted::..." keeps its stored form and
             // is not encrypted a second time on each republish.
             if (!string.IsNullOrEmpty(activity.ImpersonationPassword) && !parameterHelpers[ImpersonationPasswordProperty]
-                                                                         .Value.StartsWith("encrypted::"))
+                                                                         .Value.StartsWith(PowerActivityConstants.PrefixEncryptedString))
             {
-                activity.ImpersonationPassword = "encrypted::" + PowerActivityUtility.EncryptString(activity.ImpersonationPassword);
+                activity.ImpersonationPassword = PowerActivityConstants.PrefixEncryptedString + PowerActivityUtility.EncryptString(activity.ImpersonationPassword);
             }
 
             // The plain-text designer value is encrypted into the activity's Password only when it
             // is non-empty and not already prefixed; an empty password leaves whatever AssignTo
             // put on the activity.
             if (!string.IsNullOrEmpty(parameterHelpers[PasswordProperty].Value) && !parameterHelpers[PasswordProperty]
-                                                                                    .Value.StartsWith("encrypted::"))
+                                                                                    .Value.StartsWith(PowerActivityConstants.PrefixEncryptedString))
             {
-                activity.Password = "encrypted::" + PowerActivityUtility.EncryptString(parameterHelpers[PasswordProperty].Value);
+                activity.Password = PowerActivityConstants.PrefixEncryptedString + PowerActivityUtility.EncryptString(parameterHelpers[PasswordProperty].Value);
             }
 
             // These bindings tie the activity to the parent workflow's "__context", "__item" and

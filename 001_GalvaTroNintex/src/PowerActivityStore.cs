@@ -1,3 +1,4 @@
+using GalvaTro.Nintex.Helper;
 using GalvaTro.Nintex.PowerModules;
 using Microsoft.SharePoint.Administration;
 using System;
@@ -46,7 +47,7 @@ namespace GalvaTro.Nintex
             {
                 if (!SPFarm.Local.CurrentUserIsAdministrator(true))
                 {
-                    throw new SecurityException("Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.");
+                    throw new SecurityException(PowerActivityConstants.AccessDeniedMessage);
                 }
                 _signingKey = value;
             }
@@ -190,7 +191,7 @@ namespace GalvaTro.Nintex
         {
             if (!SPFarm.Local.CurrentUserIsAdministrator(true))
             {
-                throw new SecurityException("Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.");
+                throw new SecurityException(PowerActivityConstants.AccessDeniedMessage);
             }
         }
 

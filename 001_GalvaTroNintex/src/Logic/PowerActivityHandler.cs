@@ -376,9 +376,9 @@ namespace GalvaTro.Nintex.Logic
                     CredentialValue.DetermineRuntimeCredentials(parentActivity.UserName, parentActivity.Password, ref resolvedUser, ref resolvedPassword, web.ID, site.ID);
                 });
 
-                if (!string.IsNullOrEmpty(resolvedPassword) && resolvedPassword.StartsWith("encrypted::"))
+                if (!string.IsNullOrEmpty(resolvedPassword) && resolvedPassword.StartsWith(PowerActivityConstants.PrefixEncryptedString))
                 {
-                    resolvedPassword = PowerActivityUtility.DecryptString(resolvedPassword.Replace("encrypted::", ""));
+                    resolvedPassword = PowerActivityUtility.DecryptString(resolvedPassword.Replace(PowerActivityConstants.PrefixEncryptedString, ""));
                 }
 
                 NetworkCredential credentials = new NetworkCredential(resolvedUser, resolvedPassword);

@@ -153,7 +153,7 @@ namespace GalvaTro.Nintex.Layouts.Admin.PowerActivity
         {
             if (!SPFarm.Local.CurrentUserIsAdministrator())
                 throw new System.Security.SecurityException(
-                    "Access Denied! Only GalvaTro 4 PowerShell Designers are allowed to edit scripts.");
+                    PowerActivityConstants.AccessDeniedMessage);
             ScriptManager.GetCurrent(this).EnablePageMethods = true;
             CustomValidatorUserPasswordCorrect.ServerValidate += CustomValidatorUserPasswordCorrect_ServerValidate;
             base.OnInit(e);
