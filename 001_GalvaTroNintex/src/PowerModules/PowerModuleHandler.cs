@@ -13,7 +13,7 @@ namespace GalvaTro.Nintex.PowerModules
     {
         private const string PathToModuleXml = "NintexWorkflow\\CustomActions\\DOPowerActivity\\PowerModulesImport.xml";
 
-        internal List<PowerModule> GetNewAvaillableModules(List<PowerModule> existingPowerModules)
+        internal List<PowerModule> GetNewAvailableModules(List<PowerModule> existingPowerModules)
         {
             List<PowerModule> allDeliveredPowerModules = LoadAllImportedPowerModules();
             List<PowerModule> deliveredPowerModulesWithHighestVersion =
@@ -36,44 +36,44 @@ namespace GalvaTro.Nintex.PowerModules
             return newestDeliveredModulesThatAreNotYetInstalled;
         }
 
-        internal List<PowerModule> GetUpdatesOfModifiedPowerModules(PowerActivityStore _store)
+        internal List<PowerModule> GetUpdatesOfModifiedPowerModules(PowerActivityStore store)
         {
-            List<PowerModule> installedPowerModules = _store.PowerModuleObjects;
+            List<PowerModule> installedPowerModules = store.PowerModuleObjects;
             List<PowerModule> allDeliveredPowerModules = LoadAllImportedPowerModules();
             List<PowerModule> deliveredPowerModulesWithHighestVersion =
                 GetNewestVersionOfEachPowerModule(allDeliveredPowerModules);
-            List<PowerModule> newAvaillableVersionsOfModifiedPowerModules = new List<PowerModule>();
+            List<PowerModule> newAvailableVersionsOfModifiedPowerModules = new List<PowerModule>();
 
             foreach (PowerModule installedModule in installedPowerModules)
             {
                 bool anyNewVersionsDelivered =
                     deliveredPowerModulesWithHighestVersion.Any(
-                        availlableModule =>
-                            availlableModule.Name == installedModule.Name &&
-                            availlableModule.VersionByDO > installedModule.VersionByDO);
+                        availableModule =>
+                            availableModule.Name == installedModule.Name &&
+                            availableModule.VersionByDO > installedModule.VersionByDO);
 
                 if (anyNewVersionsDelivered && !installedModule.IsOriginalByDO)
                 {
-                    newAvaillableVersionsOfModifiedPowerModules.AddRange(
+                    newAvailableVersionsOfModifiedPowerModules.AddRange(
                         deliveredPowerModulesWithHighestVersion.Where(
-                            availlableModule => availlableModule.Name == installedModule.Name));
+                            availableModule => availableModule.Name == installedModule.Name));
                 }
             }
 
-            return newAvaillableVersionsOfModifiedPowerModules;
+            return newAvailableVersionsOfModifiedPowerModules;
         }
 
-        internal bool InstallNewPowerModules(PowerActivityStore _store)
+        internal bool InstallNewPowerModules(PowerActivityStore store)
         {
-            List<PowerModule> installedPowerModules = _store.PowerModuleObjects;
-            List<PowerModule> newAvailablePowerModules = GetNewAvaillableModules(installedPowerModules);
+            List<PowerModule> installedPowerModules = store.PowerModuleObjects;
+            List<PowerModule> newAvailablePowerModules = GetNewAvailableModules(installedPowerModules);
             bool containsException = false;
 
             foreach (PowerModule deliveredPowerModule in newAvailablePowerModules)
             {
                 PowerModule currentModule =
                     installedPowerModules.FirstOrDefault(
-                        currentModule1 => currentModule1.Name == deliveredPowerModule.Name);
+                        module => module.Name == deliveredPowerModule.Name);
                 if (currentModule == null)
                 {
                     installedPowerModules.Add(deliveredPowerModule);
@@ -92,15 +92,15 @@ namespace GalvaTro.Nintex.PowerModules
                 }
             }
             
-            _store.PowerModuleObjects = installedPowerModules;
-            _store.Update();
+            store.PowerModuleObjects = installedPowerModules;
+            store.Update();
             return containsException;
         }
 
-        internal void InstallModifiedPowerModules(PowerActivityStore _store)
+        internal void InstallModifiedPowerModules(PowerActivityStore store)
         {
-            List<PowerModule> installedPowerModules = _store.PowerModuleObjects;
-            List<PowerModule> updatedPowerModules = GetUpdatesOfModifiedPowerModules(_store);
+            List<PowerModule> installedPowerModules = store.PowerModuleObjects;
+            List<PowerModule> updatedPowerModules = GetUpdatesOfModifiedPowerModules(store);
             foreach (PowerModule updatedModule in updatedPowerModules)
             {
                 PowerModule installedModule = installedPowerModules.FirstOrDefault(module => module.Name == updatedModule.Name);
@@ -111,8 +111,8 @@ namespace GalvaTro.Nintex.PowerModules
                 }
             }
 
-            _store.PowerModuleObjects = installedPowerModules;
-            _store.Update();
+            store.PowerModuleObjects = installedPowerModules;
+            store.Update();
         }
 
         private List<PowerModule> LoadAllImportedPowerModules()

@@ -59,7 +59,7 @@ namespace GalvaTro.Nintex.Layouts.Admin.PowerActivity
                 LbProductVersion.Text = GetProductVersion();
 
                 var powerModuleHandler = new PowerModuleHandler();
-                var module = powerModuleHandler.GetNewAvaillableModules(_store.PowerModuleObjects);
+                var module = powerModuleHandler.GetNewAvailableModules(_store.PowerModuleObjects);
                 if (module.Count > 0)
                 {
                     btnImportModules.Enabled = true;
