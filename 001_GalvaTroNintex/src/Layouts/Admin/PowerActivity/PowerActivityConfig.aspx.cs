@@ -59,12 +59,12 @@ namespace GalvaTro.Nintex.Layouts.Admin.PowerActivity
                 LbProductVersion.Text = GetProductVersion();
 
                 var powerModuleHandler = new PowerModuleHandler();
-                var module = powerModuleHandler.GetNewAvailableModules(_store.PowerModuleObjects);
-                if (module.Count > 0)
+                var newModules = powerModuleHandler.GetNewAvailableModules(_store.PowerModuleObjects);
+                if (newModules.Count > 0)
                 {
                     btnImportModules.Enabled = true;
                     var modifiedModules = powerModuleHandler.GetUpdatesOfModifiedPowerModules(_store);
-                    if (modifiedModules.Count == module.Count)
+                    if (modifiedModules.Count == newModules.Count)
                     {
                         UpdateImportModulesButtonForModifiedModules(modifiedModules);
                     }
@@ -192,8 +192,8 @@ namespace GalvaTro.Nintex.Layouts.Admin.PowerActivity
 
         protected void btnImportModulesModified_Click(object sender, EventArgs e)
         {
-            var pm = new PowerModuleHandler();
-            pm.InstallModifiedPowerModules(_store);
+            var powerModuleHandler = new PowerModuleHandler();
+            powerModuleHandler.InstallModifiedPowerModules(_store);
             btnImportModulesModified.Enabled = false;
             Page.ClientScript.RegisterClientScriptBlock(GetType(), "reloadPowerModules", "getPowerModules()", true);
         }
@@ -238,7 +238,7 @@ namespace GalvaTro.Nintex.Layouts.Admin.PowerActivity
 
         private string GetProductVersion()
         {
-            var feature = SPContext.Current.Site.WebApplication.Features.FirstOrDefault(feature => feature.DefinitionId == PowerActivityConstants.FeatureId);
+            var feature = SPContext.Current.Site.WebApplication.Features.FirstOrDefault(f => f.DefinitionId == PowerActivityConstants.FeatureId);
 
             if (feature != null)
             {
