@@ -215,17 +215,17 @@ namespace GalvaTro.Nintex
 
             var store = PowerActivityStore.GetStore();
 
-            var node = PowerModuleHandler.GetAllPersistedPowerModules(store);
+            var powerModules = PowerModuleHandler.GetAllPersistedPowerModules(store);
             if (store.PowerModules != null)
             {
                 foreach (var oldstyleModule in store.PowerModules)
                 {
-                    node.Add(new PowerModule() { Name = oldstyleModule.Key, VersionByDO = 0, IsOriginalByDO = false, PowerShellScript = oldstyleModule.Value });
+                    powerModules.Add(new PowerModule() { Name = oldstyleModule.Key, VersionByDO = 0, IsOriginalByDO = false, PowerShellScript = oldstyleModule.Value });
                 }
             }
 
             store.PowerModules?.Clear();
-            store.PowerModuleObjects = node;
+            store.PowerModuleObjects = powerModules;
             store.Update();
             Logger.LogInfo(String.Format("Migrated {0} existing PowerModules", store.PowerModuleObjects.Count));
         }
