@@ -66,16 +66,16 @@ namespace GalvaTro.Nintex.Layouts.NintexWorkflow.CustomActions.DOPowerActivity
         }
         private void InitializeRibbon()
         {
-            SPRibbon SPRibbon = SPRibbon.GetCurrent(Page);
-            SPRibbon.Minimized = false;
-            SPRibbon.CommandUIVisible = true;
-            if (!SPRibbon.IsTabAvailable("Ribbon.PowerActivity.PowerModule.Edit"))
+            SPRibbon ribbon = SPRibbon.GetCurrent(Page);
+            ribbon.Minimized = false;
+            ribbon.CommandUIVisible = true;
+            if (!ribbon.IsTabAvailable("Ribbon.PowerActivity.PowerModule.Edit"))
             {
-                SPRibbon.MakeTabAvailable("Ribbon.PowerActivity.PowerModule.Edit", "true");
+                ribbon.MakeTabAvailable("Ribbon.PowerActivity.PowerModule.Edit", "true");
             }
-            SPRibbon.InitialTabId = "Ribbon.PowerActivity.PowerModule.Edit";
-            SPRibbon.TrimById("Ribbon.Read");
-            SPRibbon.Enabled = true;
+            ribbon.InitialTabId = "Ribbon.PowerActivity.PowerModule.Edit";
+            ribbon.TrimById("Ribbon.Read");
+            ribbon.Enabled = true;
 
             ScriptLink.RegisterScriptAfterUI(Page, "SP.Runtime.js", false, true);
             ScriptLink.RegisterScriptAfterUI(Page, "SP.js", false, true);
