@@ -45,7 +45,7 @@ namespace GalvaTro.SharePoint.Licensing
             {
                 // Must run first: it sets licenseName, or throws when the parameter is missing or
                 // empty.
-                LaodParameters();
+                LoadParameters();
 
                 //load license by parameter
                 LicenseStore store = LicenseStore.GetStore();
@@ -125,10 +125,10 @@ namespace GalvaTro.SharePoint.Licensing
             }
 
             /// <summary>
-            /// Laods the parameters.
+            /// Loads the parameters.
             /// </summary>
             /// <exception cref="System.ArgumentException">License Name not present</exception>
-            private void LaodParameters()
+            private void LoadParameters()
             {
                 // Read on every load; postbacks must keep the query string or the page throws.
                 this.licenseName = base.Request.QueryString[LicenseNameQueryStringParameter];

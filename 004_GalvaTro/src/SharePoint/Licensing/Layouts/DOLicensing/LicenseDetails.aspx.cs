@@ -12,7 +12,7 @@ namespace GalvaTro.SharePoint.Licensing.Layouts.DOLicensing
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            LaodParameters();
+            LoadParameters();
             LicenseStore store = LicenseStore.GetStore();
             License license = store.GetLicense(licenseName);
             if (license == null)
@@ -49,7 +49,7 @@ namespace GalvaTro.SharePoint.Licensing.Layouts.DOLicensing
             }
         }
 
-        private void LaodParameters()
+        private void LoadParameters()
         {
             licenseName = Request.QueryString[LicenseNameQueryStringParameter];
             if (string.IsNullOrEmpty(licenseName))
