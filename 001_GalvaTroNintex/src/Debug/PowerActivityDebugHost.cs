@@ -161,7 +161,7 @@ namespace GalvaTro.Nintex.Debug
                     debugConsole.Write("", ConsoleColor.DarkBlue, ConsoleColor.White);
                     string readLine = debugConsole.ReadLine();
 
-                    if (readLine.ToLower() == "exit".ToLower())
+                    if (readLine.ToLower() == "exit")
                     {
                         break;
                     }
