@@ -354,7 +354,7 @@ namespace GalvaTro.Nintex.Logic
             
             _pipeline.Commands.AddScript(finalScript);
 
-            // CReate out-host cmdlet
+            // Create out-host cmdlet
             if (parentActivity.Debug)
             {
                 _pipeline.Commands.Add("out-host");

@@ -16,7 +16,7 @@ namespace GalvaTro.ProductLicensing.Validator.BusinessLogic
         internal static readonly Guid ObjectID = new Guid("E652DD32-FFD5-4DC6-A6CF-E67C16E73DCE");
        
         /// <summary>
-        /// Imtenral storage container for all licenses provided.
+        /// Internal storage container for all licenses provided.
         /// Key is the licensename (=Guid of feature), value is binary license
         /// </summary>
         [Microsoft.SharePoint.Administration.Persisted]
