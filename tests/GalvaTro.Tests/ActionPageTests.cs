@@ -16,7 +16,7 @@ using Xunit;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>The action's settings, module, import and dialog pages served by the web host (jobs P8-P11).</summary>
+    /// <summary>The action's settings, module, import and dialog pages served by the web host.</summary>
     public class ActionPageTests : IClassFixture<WebHost>
     {
         const string Settings = "_layouts/15/Admin/PowerActivity/PowerActivityConfig.aspx";
@@ -104,7 +104,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P8_SettingsPageSavesDesignersAndTheRunAsAccount()
+        public void SettingsPageSavesDesignersAndTheRunAsAccount()
         {
             var page = Get(Settings);
             Assert.Contains("<span id=\"LbProductVersion\">2.1.1.0</span>", page);
@@ -174,7 +174,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P9_ModulePageSavesEditsAndDeletesAModule()
+        public void ModulePageSavesEditsAndDeletesAModule()
         {
             const string save = "{\"id\":\"Save\"}";
             var created = PostText(Module, Get(Module), "textBoxName", "mine", "ScriptContent", "function global:Mine { 1 }", "__EVENTTARGET", "__Page", "__EVENTARGUMENT", save);
@@ -237,7 +237,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P10_ImportPageResignsTheActionsOfAUdaAndClearsTheirPasswords()
+        public void ImportPageResignsTheActionsOfAUdaAndClearsTheirPasswords()
         {
             var review = Upload("flow.uda", Uda(Action("First", "Write-Host 1", "pw1"), Action("Second", "Write-Host 2", ""))).Content.ReadAsStringAsync().Result;
 
@@ -285,7 +285,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P11_DialogRefusesWithoutAValidLicenceAndValidatesAccounts()
+        public void DialogRefusesWithoutAValidLicenceAndValidatesAccounts()
         {
             Assert.Equal("The GalvaTro 4 PowerShell licence is not valid", Get(Dialog));
             var licences = ProductLicensing.Validator.BusinessLogic.LicenseStore.GetStore();

@@ -17,7 +17,7 @@ using P = GalvaTro.ProductLicensing.Validator.BusinessLogic;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>Debugging a script through the debug console stand-in, and the debug ping page (job P12).</summary>
+    /// <summary>Debugging a script through the debug console stand-in, and the debug ping page.</summary>
     public class DebugTests : IClassFixture<WebHost>
     {
         readonly WebHost host;
@@ -90,7 +90,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P12_ATracedRunShowsOnTheConsoleAndThePingPageReachesIt()
+        public void ATracedRunShowsOnTheConsoleAndThePingPageReachesIt()
         {
             using (var console = new Console())
             {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>Installing, uninstalling and upgrading the PowerShell action through its feature receiver (jobs P1-P3).</summary>
+    /// <summary>Installing, uninstalling and upgrading the PowerShell action through its feature receiver.</summary>
     public class InstallTests
     {
         const string Manifest = "001_GalvaTroNintex/src/Features/DOPowerActivity/Feature.xml";
@@ -41,7 +41,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P1_ActivationRegistersTheActionAuthorisesItsTypeAndCreatesTheSigningKey()
+        public void ActivationRegistersTheActionAuthorisesItsTypeAndCreatesTheSigningKey()
         {
             Run("activate");
 
@@ -70,7 +70,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P2_DeactivationRemovesTheActionAndItsAuthorisedTypeOnly()
+        public void DeactivationRemovesTheActionAndItsAuthorisedTypeOnly()
         {
             Run("activate");
             webApp.WebConfigModifications.Add(new SPWebConfigModification { Owner = "Someone", Name = "authorizedType[x]", Value = "<authorizedType />" });
@@ -102,7 +102,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P3_UpgradeFromOldReleaseRenamesTheActionAndMigratesPowerModules()
+        public void UpgradeFromOldReleaseRenamesTheActionAndMigratesPowerModules()
         {
             ActivateOldRelease(new Dictionary<string, string> { { "one", "function One { 1 }" }, { "two", "function Two { 2 }" } });
 

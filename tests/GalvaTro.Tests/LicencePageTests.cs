@@ -9,7 +9,7 @@ using S = GalvaTro.SharePoint.Licensing;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>The licence manager and details pages of 002, 004 and 005 served by the web host (jobs L2, L3).</summary>
+    /// <summary>The licence manager and details pages of 002, 004 and 005 served by the web host.</summary>
     public class LicencePageTests : IClassFixture<WebHost>
     {
         const string Trial = "11111111-1111-1111-1111-111111111111";
@@ -51,7 +51,7 @@ namespace GalvaTro.Tests
         [InlineData("_layouts/15/GalvaTro.ProductLicensing/")]
         [InlineData("_layouts/DOLicensing/")]
         [InlineData("_layouts/15/DOLicensing/")]
-        public void L2_ManagerPageUploadsListsAndDeletesLicences(string folder)
+        public void ManagerPageUploadsListsAndDeletesLicences(string folder)
         {
             var manager = folder + "LicenseManager.aspx";
             var ns = Namespace(folder);
@@ -77,7 +77,7 @@ namespace GalvaTro.Tests
         [InlineData("_layouts/15/GalvaTro.ProductLicensing/")]
         [InlineData("_layouts/DOLicensing/")]
         [InlineData("_layouts/15/DOLicensing/")]
-        public void L3_DetailsPageShowsTheLicenceAndWhyItIsInvalid(string folder)
+        public void DetailsPageShowsTheLicenceAndWhyItIsInvalid(string folder)
         {
             var licence = TestFarm.Licence(Namespace(folder), Full, "Full", null, "SP01", "SP02");
             Upload(folder + "LicenseManager.aspx", licence);

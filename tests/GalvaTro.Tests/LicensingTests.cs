@@ -9,7 +9,7 @@ using S = GalvaTro.SharePoint.Licensing;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>The licensing libraries (002, 003) and their features' activation (jobs L1, L4).</summary>
+    /// <summary>The licensing libraries (002, 003) and their features' activation.</summary>
     public class LicensingTests
     {
         static readonly Guid ProductStoreId = new Guid("E652DD32-FFD5-4DC6-A6CF-E67C16E73DCE");
@@ -38,7 +38,7 @@ namespace GalvaTro.Tests
         [InlineData("002_GalvaTroProductLicensing/src/Validator/Features/GalvaTro/ProductLicensing/Validator/Feature.xml", "E652DD32-FFD5-4DC6-A6CF-E67C16E73DCE")]
         [InlineData("004_GalvaTro/src/Cytemex/Licensing/Features/Licensing/Feature.xml", "EE2E6FD6-F727-42BC-B990-AE5F6E39587D")]
         [InlineData("005_GalvaTro/src/Cytemex/Licensing/Features/Licensing/Feature.xml", "EE2E6FD6-F727-42BC-B990-AE5F6E39587D")]
-        public void L1_ActivatingALicensingFeatureCreatesTheLicenceStore(string manifest, string storeId)
+        public void ActivatingALicensingFeatureCreatesTheLicenceStore(string manifest, string storeId)
         {
             File.Delete(StoreFile(new Guid(storeId)));
 
@@ -50,7 +50,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void L4_TheLicenceApiRefusesEveryLicenceWithoutTheVendorKey()
+        public void TheLicenceApiRefusesEveryLicenceWithoutTheVendorKey()
         {
             P.LicenseStore.GetStore().AddLicense(TestFarm.Licence(TestFarm.ProductNamespace, Feature.ToString(), "Trial"));
             S.LicenseStore.GetStore().AddLicense(TestFarm.Licence(TestFarm.SharePointNamespace, Feature.ToString(), "Full", null, Environment.MachineName));

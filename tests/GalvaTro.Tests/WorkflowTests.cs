@@ -15,7 +15,7 @@ using P = GalvaTro.ProductLicensing.Validator.BusinessLogic;
 
 namespace GalvaTro.Tests
 {
-    /// <summary>Designing, publishing and running the action through the real PowerShell engine (jobs P4-P7, P13, P14).</summary>
+    /// <summary>Designing, publishing and running the action through the real PowerShell engine.</summary>
     public class WorkflowTests
     {
         const string DoubleScript = "$var2 = [int]$var1 * 2; Write-Host \"doubled $var1\"; Write-Warning \"careful\"";
@@ -61,7 +61,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P4_TheDesignerGetsValidatesSummarisesAndReimportsTheConfiguration()
+        public void TheDesignerGetsValidatesSummarisesAndReimportsTheConfiguration()
         {
             var adapter = new PowerActivityAdapter();
             var config = adapter.GetDefaultConfig(new GetDefaultConfigContext());
@@ -96,7 +96,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P5_P6_PublishingSignsForTheDesignerAndTheRunReturnsVariablesAndHostOutput()
+        public void PublishingSignsForTheDesignerAndTheRunReturnsVariablesAndHostOutput()
         {
             var workflow = Run(DoubleScript, "var1=21", "var2=0");
 
@@ -113,7 +113,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P7_AddPowerModuleImportsAStoredModuleAndFailsForAnUnknownOne()
+        public void AddPowerModuleImportsAStoredModuleAndFailsForAnUnknownOne()
         {
             Assert.Equal("Hello from the core PowerModule", Run("Add-PowerModule core; $var1 = Get-PowerModuleGreeting", "var1=x")["var1"]);
             Assert.Equal("x", Run("$var1 = 'y'; Add-PowerModule nothere", "var1=x")["var1"]);
@@ -121,7 +121,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P14_AScriptUpdatesTheWorkflowsListItemAndFailsWithoutOne()
+        public void AScriptUpdatesTheWorkflowsListItemAndFailsWithoutOne()
         {
             const string list = "6f1b6c0e-3a51-4c9e-9d1e-1f2a3b4c5d6e";
             var workflow = Run("$this.UpdateListItem($item, @{ Title = \"Done\"; Count = 3 }); $var1 = \"$($list.ID)/$($item.ID)\"", "var1=x", "list=" + list, "item=7");
@@ -187,7 +187,7 @@ namespace GalvaTro.Tests
         }
 
         [Fact]
-        public void P13_TheScriptRunsAsTheSettingsAccountOrTheActionsOwn()
+        public void TheScriptRunsAsTheSettingsAccountOrTheActionsOwn()
         {
             var store = PowerActivityStore.GetStore();
             store.ImpersonateAsSystem = false;
